@@ -379,6 +379,8 @@ namespace FirstOrBurst
                     if (HighScorePos != -1)
                     {
                         NameEditing = true;
+                        // The Q that filed the score counts as already down, so it is not typed.
+                        currentNameKeyboardState = currentKeyboardState;
                     }
                 }
                 else
@@ -387,7 +389,7 @@ namespace FirstOrBurst
                 }
             }
 
-            // Runs in the same frame as the Q press that opened the table.
+            // Runs in the same frame as the Q press that opened the table, which EnterName ignores.
             if (gameState == gameStates.HIGHSCORES)
             {
                 if ((NameEditing == true) && (HighScorePos != -1))
