@@ -73,7 +73,7 @@ namespace FirstOrBurst
         int score;
         int race;
         int ReachedScore;
-        int HighScorePos;
+        int HighScorePos = -1;
 
         Random random = new Random();
 
