@@ -95,7 +95,7 @@ namespace FirstOrBurst.Tests
 
         public string State(string name) => this[name].ToString();
 
-        public object Car(int i) => ((Array)this["cars"]).GetValue(i);
+        public object Car(int i) => Element("cars", i);
 
         public object Element(string array, int i) => ((Array)this[array]).GetValue(i);
 
