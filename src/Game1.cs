@@ -22,7 +22,6 @@ namespace FirstOrBurst
         private gameStartStates gameStartState;
         private double gameTimer;
         private double gameStartStateTimer;
-        private double explosionTimer;
 
         /// <summary>
         /// Only indices 0–3 ever race.
@@ -607,7 +606,7 @@ namespace FirstOrBurst
                         {
                             if (cars[i].Exploding == true)
                             {
-                                if (gameTimer > explosionTimer)
+                                if (gameTimer > cars[i].explosionTimer)
                                 {
                                     cars[i].ExplodeProgress = cars[i].ExplodeProgress + 1;
                                     // ExplodeProgress runs from 0 to 17 over the 18 frames of the
@@ -616,7 +615,7 @@ namespace FirstOrBurst
                                     {
                                         cars[i].Exploding = false;
                                     }
-                                    explosionTimer = gameTimer + explosionTime;
+                                    cars[i].explosionTimer = gameTimer + explosionTime;
                                 }
                             }
                         }
@@ -772,6 +771,8 @@ namespace FirstOrBurst
         private void StartNextRace()
         {
             gameStartState = gameStartStates.RED_LIGHTS_0;
+            // The first light comes a second after the race starts, as after S.
+            gameTimer = 0;
 
             // Three elimination rounds per race; CheckCheckpoint counts them down.
             carsToFinish = 3;
@@ -1029,7 +1030,7 @@ namespace FirstOrBurst
 
             if (carRectangle.Intersects(checkpointRectangle))
             {
-                if (IntersectPixels(carTransform, cars[0].carTexture.Width, cars[0].carTexture.Height, cars[0].carTextureData,
+                if (IntersectPixels(carTransform, cars[carID].carTexture.Width, cars[carID].carTexture.Height, cars[carID].carTextureData,
                                     checkpointTransform, checkpoints[i].Texture.Width, checkpoints[i].Texture.Height, checkpoints[i].TextureData))
                 {
                     cars[carID].checkpoint = cars[carID].checkpoint + 1;
@@ -1057,7 +1058,7 @@ namespace FirstOrBurst
                                     cars[i].Active = false;
                                     cars[i].Exploding = true;
                                     cars[i].ExplodeProgress = 0;
-                                    explosionTimer = gameTimer = explosionTime;
+                                    cars[i].explosionTimer = gameTimer + explosionTime;
                                     soundEffect.Play();
                                 }
                             }
@@ -1097,7 +1098,12 @@ namespace FirstOrBurst
                         }
                     }
                     else
+                    {
+                        // Crossing the start line makes index 0 the next target.
+                        if (cars[carID].started == false)
+                            cars[carID].checkpoint = -1;
                         cars[carID].started = true;
+                    }
                 }
             }
         }
@@ -1236,6 +1242,7 @@ namespace FirstOrBurst
             public Rectangle carRectangle;
             public bool Exploding;
             public int ExplodeProgress;
+            public double explosionTimer;
             public bool BackingUp;
             public int BackingUpProgress;
         }
