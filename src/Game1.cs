@@ -959,17 +959,17 @@ namespace FirstOrBurst
 
 
         /// <summary>
-        /// Tests car carID at its proposed pose (angle plus Angle, position plus PosX/posY) against
+        /// Tests car carID at its proposed pose (angle plus turn, position plus posX/posY) against
         /// every other active car at its current pose. It returns the lowest index hit, or
         /// NO_COLLISION. It also stores the proposed transform in carTransform, which the track
         /// test in Update reads next, so this call must come before that test.
         /// </summary>
-        public int CheckCarCollisions(int carID, int Angle, float PosX, float posY)
+        public int CheckCarCollisions(int carID, int turn, float posX, float posY)
         {
             int carCollide = NO_COLLISION;
             cars[carID].carTransform = Matrix.CreateTranslation(new Vector3(-cars[carID].carOrigin, 0.0f)) *
-                                       Matrix.CreateRotationZ(MathHelper.ToRadians(cars[carID].Angle + Angle)) *
-                                       Matrix.CreateTranslation(new Vector3(cars[carID].Position.X + PosX, cars[carID].Position.Y + posY, 0.0f));
+                                       Matrix.CreateRotationZ(MathHelper.ToRadians(cars[carID].Angle + turn)) *
+                                       Matrix.CreateTranslation(new Vector3(cars[carID].Position.X + posX, cars[carID].Position.Y + posY, 0.0f));
             cars[carID].carRectangle = CalculateBoundingRectangle(new Rectangle(0, 0, cars[carID].carTexture.Width, cars[carID].carTexture.Height), cars[carID].carTransform);
 
             int i = 0;
