@@ -406,7 +406,7 @@ namespace FirstOrBurst
                 // chain from firing in the same frame.
                 if (gameStartState != gameStartStates.RED_LIGHTS_DONE)
                 {
-                    if ((gameStartState == gameStartStates.RED_LIGHTS_0) && ((gameTimer - gameStartStateTimer) > (1 * 1)))
+                    if ((gameStartState == gameStartStates.RED_LIGHTS_0) && ((gameTimer - gameStartStateTimer) > 1))
                     {
                         gameStartState = gameStartStates.RED_LIGHTS_1;
                         // ContentManager caches by asset name, so reloading a light texture at
@@ -414,31 +414,31 @@ namespace FirstOrBurst
                         StartLights = Content.Load<Texture2D>("pictures\\StartLights1Red");
                         gameTimer = gameStartStateTimer;
                     }
-                    if ((gameStartState == gameStartStates.RED_LIGHTS_1) && ((gameTimer - gameStartStateTimer) > (1 * 1)))
+                    if ((gameStartState == gameStartStates.RED_LIGHTS_1) && ((gameTimer - gameStartStateTimer) > 1))
                     {
                         gameStartState = gameStartStates.RED_LIGHTS_2;
                         StartLights = Content.Load<Texture2D>("pictures\\StartLights2Red");
                         gameTimer = gameStartStateTimer;
                     }
-                    if ((gameStartState == gameStartStates.RED_LIGHTS_2) && ((gameTimer - gameStartStateTimer) > (1 * 1)))
+                    if ((gameStartState == gameStartStates.RED_LIGHTS_2) && ((gameTimer - gameStartStateTimer) > 1))
                     {
                         gameStartState = gameStartStates.RED_LIGHTS_3;
                         StartLights = Content.Load<Texture2D>("pictures\\StartLights3Red");
                         gameTimer = gameStartStateTimer;
                     }
-                    if ((gameStartState == gameStartStates.RED_LIGHTS_3) && ((gameTimer - gameStartStateTimer) > (1 * 1)))
+                    if ((gameStartState == gameStartStates.RED_LIGHTS_3) && ((gameTimer - gameStartStateTimer) > 1))
                     {
                         gameStartState = gameStartStates.RED_LIGHTS_4;
                         StartLights = Content.Load<Texture2D>("pictures\\StartLights4Red");
                         gameTimer = gameStartStateTimer;
                     }
-                    if ((gameStartState == gameStartStates.RED_LIGHTS_4) && ((gameTimer - gameStartStateTimer) > (1 * 1)))
+                    if ((gameStartState == gameStartStates.RED_LIGHTS_4) && ((gameTimer - gameStartStateTimer) > 1))
                     {
                         gameStartState = gameStartStates.RED_LIGHTS_5;
                         StartLights = Content.Load<Texture2D>("pictures\\StartLights5Red");
                         gameTimer = gameStartStateTimer;
                     }
-                    if ((gameStartState == gameStartStates.RED_LIGHTS_5) && ((gameTimer - gameStartStateTimer) > (4 * 1)))
+                    if ((gameStartState == gameStartStates.RED_LIGHTS_5) && ((gameTimer - gameStartStateTimer) > 4))
                     {
                         gameStartState = gameStartStates.RED_LIGHTS_OFF;
                         StartLights = Content.Load<Texture2D>("pictures\\StartLights0Red");
@@ -655,7 +655,7 @@ namespace FirstOrBurst
 
             spriteBatch.DrawString(font2, "High Scores", new Vector2(300, 200), Color.Black, 0, new Vector2(0, 0), 1.0f, SpriteEffects.None, 0);
 
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < maxHighScores; i++)
             {
                 // The row being edited is drawn in red.
                 if (HighScorePos == i)
@@ -887,15 +887,15 @@ namespace FirstOrBurst
                             }
                             else
                             {
-                                // Keys values 65–90 are A–Z and 48–57 are the top-row digits
-                                // D0–D9. Every other key, the numeric keypad included, is ignored.
-                                if ((HighScores[ListPos].name.Length < 20) && (((int)pressedKey >= 65 && (int)pressedKey <= 65 + 25) || ((int)pressedKey >= 48 && (int)pressedKey <= 48 + 9)))
+                                // Only the letters A–Z and the top-row digits D0–D9 are typed.
+                                // Every other key, the numeric keypad included, is ignored.
+                                if ((HighScores[ListPos].name.Length < 20) && ((pressedKey >= Keys.A && pressedKey <= Keys.Z) || (pressedKey >= Keys.D0 && pressedKey <= Keys.D9)))
                                 {
                                     // Digit keys are named "D0" to "D9", so the digit comes from
-                                    // the value: D5 is 53, giving "5". Letter names are single
+                                    // the distance to D0: D5 gives "5". Letter names are single
                                     // capitals.
-                                    if ((int)pressedKey >= 48 && (int)pressedKey <= 48 + 9)
-                                        HighScores[ListPos].name += ((int)pressedKey - 48).ToString();
+                                    if (pressedKey >= Keys.D0 && pressedKey <= Keys.D9)
+                                        HighScores[ListPos].name += (pressedKey - Keys.D0).ToString();
                                     else
                                         HighScores[ListPos].name += pressedKey.ToString();
                                 }
