@@ -709,8 +709,7 @@ namespace FirstOrBurst
 
             if (gameState == gameStates.GAME)
             {
-                GraphicsDevice graphicsDevice = graphics.GraphicsDevice;
-                graphicsDevice.Clear(Color.Black);
+                GraphicsDevice.Clear(Color.Black);
 
                 spriteBatch.Begin();
 
